@@ -19,7 +19,7 @@ namespace DynamicCompileExe
                 fileBytes[i] = 0xFF;
             }
 
-            String tempName = "\\compxbinfile" + Path.GetFileNameWithoutExtension(fileName) + ".bin";
+            String tempName = "/compxbinfile" + Path.GetFileNameWithoutExtension(fileName) + ".bin";
             String tempPath = Path.GetDirectoryName(fileName) + tempName;
             FileStream stream = new FileStream(tempPath, FileMode.Create);
             stream.Write(fileBytes, 0, fileBytes.Length);
@@ -58,19 +58,24 @@ namespace DynamicCompileExe
 
                 String[] sourceFiles =
                 {
-                    "..\\..\\..\\UpdateLite\\Program.cs",
-                    "..\\..\\..\\UpdateLite\\FormMain.cs",
-                    "..\\..\\..\\UpdateLite\\FormMain.Designer.cs",
-                    "..\\..\\..\\UpdateLite\\Properties\\AssemblyInfo.cs",
-                    "..\\..\\..\\UpdateLite\\Properties\\Resources.Designer.cs",
-                    "..\\..\\..\\UpdateLite\\Properties\\Settings.Designer.cs",
-                    "..\\..\\..\\UpdateLite\\RendaTia\\Helpers\\GraphicsHelper.cs",
-                    "..\\..\\..\\UpdateLite\\RendaTia\\Helpers\\FileHelper.cs",
-                    "..\\..\\..\\UpdateLite\\RendaTia\\Helpers\\StringHelper.cs",
-                    "..\\..\\..\\UpdateLite\\RendaTia\\Button\\WindButton.cs",
-                    "..\\..\\..\\UpdateLite\\RendaTia\\WindProgress\\WindProgress.cs",
-                    "..\\..\\..\\UpdateLite\\RendaTia\\WindProgress\\WindProgress.Designer.cs",
-                    "..\\..\\..\\UpdateLite\\FactoryMode.cs"
+                    "../../../UpdateLite/Program.cs",
+                    "../../../UpdateLite/FormMain.cs",
+                    "../../../UpdateLite/FormMain.Designer.cs",
+                    "../../../UpdateLite/LiteFactoryMode.cs",
+                    "../../../RendaTia/APP_Enum.cs",
+                    "../../../RendaTia/AppFileCRC.cs",
+                    "../../../RendaTia/AppUSB.cs",
+                    "../../../RendaTia/CalcProgressValue.cs",
+                    "../../../RendaTia/FileDialog.cs",
+                    "../../../RendaTia/Language.cs",
+                    "../../../RendaTia/USBDeviceSet.cs",
+                    "../../../RendaTia/UsbDeviceControl/UsbNode.cs",
+                    "../../../RendaTia/LiteLib/LiteResourcesManager.cs",
+                    "../../../RendaTia/LiteLib/UsbPacketSender.cs",
+                    "../../../DynamicCompileExe/DynamicCompiler.cs",
+                    "../../../../stubs/Splash.IO.PORTS.cs",
+                    "../../../../stubs/System.Management.cs",
+                    "../../../../stubs/WindUSB.cs"
                 };
 
                 CompilerResults results = provider.CompileAssemblyFromFile(parameters, sourceFiles);

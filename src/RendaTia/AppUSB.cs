@@ -42,6 +42,11 @@ namespace RendaTia
             hidDevice = _hidDevice;
         }
 
+        public void StartUpdate()
+        {
+            hidDevice.WriteFeature(usbPacketSender.StartUpdatePacket());
+        }
+
         public List<HIDDevice> GetFileCorrespondedDevice(HIDEndPointFilter usbEndPointKey, APP_Enum.BinFileType fileType)
         {
             byte[] configurationCodeArray = { 0x31, 0xF8, 0xF7 };

@@ -17,7 +17,7 @@ namespace UpdateLite
         private void GetFactoryFile()
         {
             String curPath = AppDomain.CurrentDomain.BaseDirectory;
-            String factoryFilePath = curPath + "\\BrasalorFactoryFile.txt";
+            String factoryFilePath = curPath + "/BrasalorFactoryFile.txt";
             if (File.Exists(factoryFilePath))
             {
                 try

@@ -101,7 +101,7 @@ namespace RendaTia.UsbDeviceControl
             {
                 for (int i = 0; i < UsbNodeInformationCollection.Length; i++)
                 {
-                    if (UsbNodeInformationCollection[i].NodeType == UsbNodeType.UsbHub)
+                    if (UsbNodeInformationCollection[i].NodeType == USB_HUB_NODE.UsbHub)
                     {
                         UsbNodeInformationCollection[i].SubNodeConnectionInfoCollection = AddPortNode(HubPath, UsbNodeInformationCollection[i].NumberOfPorts);
                     }
@@ -127,7 +127,7 @@ namespace RendaTia.UsbDeviceControl
                             {
                                 for (int j = 0; j < UsbNodeInformationCollection.Length; j++)
                                 {
-                                    if (UsbNodeInformationCollection[j].NodeType == UsbNodeType.UsbHub)
+                                    if (UsbNodeInformationCollection[j].NodeType == USB_HUB_NODE.UsbHub)
                                     {
                                         usbnci[i].SubNodeConnectionInfoCollection = AddPortNode(ExternalHubPath, UsbNodeInformationCollection[j].NumberOfPorts);
                                     }
