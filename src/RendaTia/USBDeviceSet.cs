@@ -144,7 +144,7 @@ namespace RendaTia
             {
                 foreach (UsbEnumInstance src in enumtorList)
                 {
-                    if (dst.PNPDeviceID != null && src.PNPDeviceID != null &&
+                    if (dst.PNPDeviceID != null && src.PNPDeviceID != null && src.hidEnumtor.Count > 0 &&
                         dst.PNPDeviceID.ToLower().Equals(src.PNPDeviceID.ToLower()))
                     {
                         UsbNodeConnectionInformation tmpUsbNode = dst;
@@ -362,7 +362,7 @@ namespace RendaTia
                     {
                         string nHubPath = USB.GetExternalHubPath(ConnectInfo_PortsList[i].DevicePath,
                                                      ConnectInfo_PortsList[i].ConnectionIndex);
-                        UsbNodeInformation[] NodeInfo = USB.GetUsbNodeInformation(HubPath);
+                        UsbNodeInformation[] NodeInfo = USB.GetUsbNodeInformation(nHubPath);
                         if (NodeInfo != null)
                         {
                             for (int j = 0; j < NodeInfo.Length; j++)

@@ -22,7 +22,7 @@ namespace UpdateLite
             {
                 try
                 {
-                    using (FileStream stream = new FileStream(factoryFilePath, FileMode.Open))
+                    using (FileStream stream = new FileStream(factoryFilePath, FileMode.Open, FileAccess.Read))
                     {
                         using (StreamReader reader = new StreamReader(stream, Encoding.Default))
                         {

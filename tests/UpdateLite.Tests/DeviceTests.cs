@@ -37,7 +37,7 @@ namespace UpdateLite.Tests
             Assert.Equal(2, appUSB.GetFileCorrespondedDevice(TestDevices.Filter, APP_Enum.BinFileType.DOUBLE_MODE).Count);
             Assert.Empty(appUSB.GetFileCorrespondedDevice(TestDevices.Filter, APP_Enum.BinFileType.THREE_MODE));
 
-            File.AppendAllText(devicesFile, ThreeModeDevice + "\n");
+            File.AppendAllText(devicesFile, ThreeModeDevice + "\n" + "1234 5678 F8 NH0006 vid_1234&pid_5678&mi_00 -\n");
             appUSB.UsbDeviceSet.FindUsb(Message.Create(IntPtr.Zero, 0x0219, new IntPtr(0x0007), IntPtr.Zero));
             Assert.True(changed.WaitOne(10000));
             Assert.Single(appUSB.GetFileCorrespondedDevice(TestDevices.Filter, APP_Enum.BinFileType.THREE_MODE));

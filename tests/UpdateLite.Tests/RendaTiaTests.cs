@@ -69,6 +69,8 @@ namespace UpdateLite.Tests
             {
                 File.WriteAllText(factoryFile, "compxfactory=true");
                 Assert.True(new LiteFactoryMode().IsFactoryMode);
+                using (new FileStream(factoryFile, FileMode.Open, FileAccess.Read, FileShare.Read))
+                    Assert.True(new LiteFactoryMode().IsFactoryMode);
                 File.WriteAllText(factoryFile, "compxfactory=false");
                 Assert.False(new LiteFactoryMode().IsFactoryMode);
             }
