@@ -102,7 +102,7 @@ namespace RendaTia
                 UpdatTimer.Stop();
                 UpdatTimer.Start();
 
-                if (recvReport.reportBuff[0] == (byte)'°')
+                if (recvReport.reportBuff[0] == 0xB0)
                 {
                     if (recvReport.reportBuff[20] == 0xAB && recvReport.reportBuff[21] == 0xCD)
                     {
@@ -120,7 +120,7 @@ namespace RendaTia
                     }
                     stopwatch.Restart();
                 }
-                else if (recvReport.reportBuff[0] == (byte)'±')
+                else if (recvReport.reportBuff[0] == 0xB1)
                 {
                     if (byteArraryEquals(buff, usbPacketSender.GetCurrentDowloadFilePacket()))
                     {
@@ -163,7 +163,7 @@ namespace RendaTia
                                 hidDevice.WriteFeature(usbPacketSender.DowloadPacket(false));
                                 receivedFileByteArrary = new byte[usbPacketSender.binFileArray.Length];
                                 Array.Copy(usbPacketSender.binFileArray, 0, receivedFileByteArrary, 0, usbPacketSender.binFileArray.Length);
-                                UpdateEventNotify(APP_Enum.Notify_Event.Earse_Backup_Section, 1, "" + "成功");
+                                UpdateEventNotify(APP_Enum.Notify_Event.Earse_Backup_Section, 1, "成功");
                             }
                             else
                             {
@@ -174,12 +174,10 @@ namespace RendaTia
                             UpdateEventNotify(APP_Enum.Notify_Event.Download_File, 100, "校验成功");
                             break;
                         case 0x02:
-                            int result = recvReport.reportBuff[3];
-                            UpdateEventNotify(APP_Enum.Notify_Event.Earse_Main_Section, result, "成功");
+                            UpdateEventNotify(APP_Enum.Notify_Event.Earse_Main_Section, recvReport.reportBuff[3], "成功");
                             break;
                         case 0x03:
-                            int usbModeValue = recvReport.reportBuff[3];
-                            UpdateEventNotify(APP_Enum.Notify_Event.Updating_Main, usbModeValue, "升级中");
+                            UpdateEventNotify(APP_Enum.Notify_Event.Updating_Main, recvReport.reportBuff[3], "升级中");
                             break;
                         case 0x05:
                             UpdateEventNotify(APP_Enum.Notify_Event.Updating_Main, 100, "校验成功");
