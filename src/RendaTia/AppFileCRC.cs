@@ -33,7 +33,7 @@ namespace RendaTia
             }
         }
 
-        private uint GalcCRC32(uint crc, byte[] value, uint size)
+        private uint CalcCRC32(uint crc, byte[] value, uint size)
         {
             for (int i = 0; i < size; i++)
             {
@@ -54,7 +54,7 @@ namespace RendaTia
                 {
                     valueArray[j] = fileByteStream[i*256 + j];
                 }
-                crc =  GalcCRC32(crc, valueArray, 256);
+                crc =  CalcCRC32(crc, valueArray, 256);
             }
             uint restDataLen = (uint)(fileByteStream.Length % 256);
             if (restDataLen > 0)
@@ -63,7 +63,7 @@ namespace RendaTia
                 {
                     valueArray[j] = fileByteStream[pageCount * 256 + j];
                 }
-                crc = GalcCRC32(crc, valueArray, restDataLen);
+                crc = CalcCRC32(crc, valueArray, restDataLen);
             }
             return crc;
         }

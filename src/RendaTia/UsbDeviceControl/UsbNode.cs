@@ -37,15 +37,15 @@ namespace RendaTia.UsbDeviceControl
                     }
                 }
             }
-            List<UsbNodeConnectionInformation> len = new List<UsbNodeConnectionInformation>();
+            List<UsbNodeConnectionInformation> matchedDevices = new List<UsbNodeConnectionInformation>();
             for (int i = 0; i < devices.Count; i++)
             {
                 if (devices[i].DeviceDescriptor.idVendor == vid && devices[i].DeviceDescriptor.idProduct == pid)
                 {
-                    len.Add(devices[i]);
+                    matchedDevices.Add(devices[i]);
                 }
             }
-            return len;
+            return matchedDevices;
         }
 
         // Recursively adds all UsbNodes connection information to a list
