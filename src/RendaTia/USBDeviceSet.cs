@@ -104,7 +104,7 @@ namespace RendaTia
                             while (hidEndPointFilterChanged)
                             {
                                 hidEndPointFilterChanged = false;
-                                UpdateUsbDevices(new List<HIDEndPointFilter>(hidEndPointFilters)); ;
+                                UpdateUsbDevices(new List<HIDEndPointFilter>(hidEndPointFilters));
                             }
                             threadLocker = false;
                         });
@@ -127,7 +127,7 @@ namespace RendaTia
 
         void UpdateUsbDevices(List<HIDEndPointFilter> threadHidEndPointFilter)
         {
-            List<UsbEnumInstance> enumtorList = new List<UsbEnumInstance>(); ;
+            List<UsbEnumInstance> enumtorList = new List<UsbEnumInstance>();
             List<UsbNodeConnectionInformation> tmpDevices = new List<UsbNodeConnectionInformation>();
             if (threadHidEndPointFilter.Count > 0)
             {
@@ -232,16 +232,16 @@ namespace RendaTia
 
         public List<HIDDevice> FindDevices(HIDEndPointFilter usbEndPointFilter)
         {
-            List<HIDDevice> usbNodeConnectionInformation = new List<HIDDevice>();
+            List<HIDDevice> hidDevices = new List<HIDDevice>();
             if (usbEndPointFilter != null && usbEndPointFilter.EndPointKey[0] != "")
             {
                 for (int i = 0; i < UsbDevices.Count; ++i)
                 {
                     if (UsbDevices[i].hidDeviceEnum[0].Contains(usbEndPointFilter.EndPointKey[0]))
-                    usbNodeConnectionInformation.Add(new HIDDevice(UsbDevices[i]));
+                    hidDevices.Add(new HIDDevice(UsbDevices[i]));
                 }
             }
-            return usbNodeConnectionInformation;
+            return hidDevices;
         }
 
         private List<UsbNodeConnectionInformation> FindDevice(HIDEndPointFilter usbEndPointFilter)
@@ -381,49 +381,49 @@ namespace RendaTia
             return ConnectInfo_PortsList;
         }
 
-        private UsbEnumInstance[] GetUsbEnumInstances(HIDEndPointFilter hidEndPointFilters)
+        private UsbEnumInstance[] GetUsbEnumInstances(HIDEndPointFilter hidEndPointFilter)
         {
-            List<UsbEnumInstance> usbDevices = new List<UsbEnumInstance>();
             List<UsbEnumInstance> hidDevices = new List<UsbEnumInstance>();
+            List<UsbEnumInstance> usbDevices = new List<UsbEnumInstance>();
 
             string sqlString =
             "SELECT * FROM Win32_PnPEntity WHERE DeviceID LIKE ";
 
-            ManagementObjectSearcher searcher =
-                        new ManagementObjectSearcher(sqlString + hidEndPointFilters.SQLKey);
+            ManagementObjectSearcher hidSearcher =
+                        new ManagementObjectSearcher(sqlString + hidEndPointFilter.SQLKey);
 
-            foreach (ManagementObject managementObject in searcher.Get())
+            foreach (ManagementObject managementObject in hidSearcher.Get())
             {
-                UsbEnumInstance usbDevice = new UsbEnumInstance();
-                usbDevice.PNPDeviceID = managementObject["PNPDeviceID"] as string;
-                usbDevice.ContainerID = Guid.Parse(
-                    RegistryStorage.GetEnumUsbValue(usbDevice.PNPDeviceID, "ContainerID"));
-                usbDevices.Add(usbDevice);
+                UsbEnumInstance hidDevice = new UsbEnumInstance();
+                hidDevice.PNPDeviceID = managementObject["PNPDeviceID"] as string;
+                hidDevice.ContainerID = Guid.Parse(
+                    RegistryStorage.GetEnumUsbValue(hidDevice.PNPDeviceID, "ContainerID"));
+                hidDevices.Add(hidDevice);
             }
 
-            string sqlString1 = @"'USB\\VID_" +
-                hidEndPointFilters.VendorID.ToString("X4") +
-                "&PID_" + hidEndPointFilters.ProductID.ToString("X4") +
+            string usbSQLKey = @"'USB\\VID_" +
+                hidEndPointFilter.VendorID.ToString("X4") +
+                "&PID_" + hidEndPointFilter.ProductID.ToString("X4") +
                 @"\\%' ";
-            ManagementObjectSearcher searcher1=
-                        new ManagementObjectSearcher(sqlString + sqlString1);
-                    foreach (ManagementObject managementObject in searcher1.Get())
+            ManagementObjectSearcher usbSearcher=
+                        new ManagementObjectSearcher(sqlString + usbSQLKey);
+                    foreach (ManagementObject managementObject in usbSearcher.Get())
                     {
-                        UsbEnumInstance hidDevice = new UsbEnumInstance();
-                        hidDevice.PNPDeviceID = managementObject["PNPDeviceID"] as string;
-                        hidDevice.ContainerID = Guid.Parse(RegistryStorage.GetEnumUsbValue(hidDevice.PNPDeviceID, "ContainerID"));
-                foreach (string EndPoint in hidEndPointFilters.EndPointKey)
+                        UsbEnumInstance usbDevice = new UsbEnumInstance();
+                        usbDevice.PNPDeviceID = managementObject["PNPDeviceID"] as string;
+                        usbDevice.ContainerID = Guid.Parse(RegistryStorage.GetEnumUsbValue(usbDevice.PNPDeviceID, "ContainerID"));
+                foreach (string EndPoint in hidEndPointFilter.EndPointKey)
                 {
-                    foreach (UsbEnumInstance usbDevice in usbDevices)
+                    foreach (UsbEnumInstance hidDevice in hidDevices)
                     {
-                        if (hidDevice.ContainerID.Equals(usbDevice.ContainerID))
+                        if (usbDevice.ContainerID.Equals(hidDevice.ContainerID))
                         {
-                        string[] tmpStrings = usbDevice.PNPDeviceID.Split('\\');
+                        string[] tmpStrings = hidDevice.PNPDeviceID.Split('\\');
                             if (tmpStrings != null && tmpStrings.Length == 3)
                             {
-                                if (usbDevice.PNPDeviceID.ToLower().Contains(EndPoint.ToLower()))
+                                if (hidDevice.PNPDeviceID.ToLower().Contains(EndPoint.ToLower()))
                                 {
-                                    hidDevice.hidEnumtor.Add(@"\\?\hid#" +
+                                    usbDevice.hidEnumtor.Add(@"\\?\hid#" +
                                         EndPoint.ToLower() +
                                         @"#" +
                                         tmpStrings[2].ToLower() +
@@ -433,9 +433,9 @@ namespace RendaTia
                         }
                     }
                 }
-            hidDevices.Add(hidDevice);
+            usbDevices.Add(usbDevice);
                     }
-        return hidDevices.ToArray();
+        return usbDevices.ToArray();
         }
     }
 }
